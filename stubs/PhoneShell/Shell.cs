@@ -70,6 +70,7 @@ namespace PhoneShell
 					try { Do(words); }
 					catch (ShellException ex) { output.WriteLine("! " + ex.Message); }
 				});
+				if (Page?.Progress?.IsVisible == true) output.WriteLine("progress: " + Page.Progress.Text);
 				if (words[0] == "wait") Dispatcher.Wait(long.Parse(words[1]));
 				Dispatcher.RunUntilQuiet();
 				if (!closed) Print();
