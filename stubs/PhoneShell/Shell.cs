@@ -76,6 +76,7 @@ namespace PhoneShell
 				if (!closed) Print();
 			}
 			output.WriteLine("app closed");
+			System.Threading.SynchronizationContext.SetSynchronizationContext(null);
 		}
 
 		private class ShellException : Exception
@@ -184,7 +185,7 @@ namespace PhoneShell
 			if (e.Opacity != 1) s.Append(" opacity=" + Show(e.Opacity));
 			if (!double.IsNaN(e.Width)) s.Append(" width=" + Show(e.Width));
 			if (!e.IsHitTestVisible) s.Append(" not-hit-testable");
-			if (e is TextBox box) s.Append(" \"" + box.Text + "\"" + (Control.Focused == box ? " focused" : "") + (box.SelectionLength > 0 ? " selected" : ""));
+			if (e is TextBox box) s.Append(" \"" + box.Text + "\"" + (Control.Focused == box ? " focused" + (box.SelectionLength > 0 ? " selected" : "") : ""));
 			if (e is TextBlock block) s.Append(" \"" + block.Text + "\"");
 			if (e is Image image && image.Source != null) s.Append(" picture " + image.Source);
 			if (e is ScrollViewer viewer) s.Append(" offset=" + Show(viewer.VerticalOffset) + " scrollable=" + Show(viewer.ScrollableHeight));

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using SkiaSharp;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PicSearch.Tests
+{
+    /// <summary>
+    /// A live image search service on loopback over pictures made here (cat01..cat45, dog1..dog3), reached by the
+    /// app through http_proxy; each test starts with empty isolated storage.
+    /// </summary>
+    public abstract class Phone
+    {
+        private static readonly int Port = FreePort();
+        private static readonly string Pictures = MakePictures();
+        private static WebApplication service = ImageSearch.Service.Start(Port, Pictures);
+
+        static Phone() { }
+
+        protected Phone()
+        {
+            IsolatedStorageFile.GetUserStoreForApplication().Remove();
+        }
+
+        protected static IsolatedStorageFile Store => IsolatedStorageFile.GetUserStoreForApplication();
+
+        /// <summary>The shell's output split into what it printed at the start and after each command.</summary>
+        protected static string[] Run(params string[] commands) =>
+            PhoneShell.Shell.Run(string.Join("\n", commands)).Split("\n> ");
+
+        /// <summary>The size the service's picture catN has: 160 to 640 wide.</summary>
+        protected static string Size(int n) => (160 + n * 37 % 481) + "x" + (120 + n * 53 % 361);
+
+        protected static void Put(string path, int width, int height)
+        {
+            using var stream = Store.OpenFile(path, FileMode.Create);
+            Encode(width, height).SaveTo(stream);
+        }
+
+        /// <summary>Runs the commands with the service stopped, as when the network fails.</summary>
+        protected static string[] Offline(params string[] commands)
+        {
+            service.StopAsync().Wait();
+            try { return Run(commands); }
+            finally { service = ImageSearch.Service.Start(Port, Pictures); }
+        }
+
+        private static SKData Encode(int width, int height)
+        {
+            using var bitmap = new SKBitmap(width, height);
+            bitmap.Erase(new SKColor((byte)width, (byte)height, 90));
+            return SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 90);
+        }
+
+        private static string MakePictures()
+        {
+            string folder = Directory.CreateTempSubdirectory("pictures").FullName;
+            foreach (int n in Enumerable.Range(1, 45))
+                File.WriteAllBytes(Path.Combine(folder, $"cat{n:00}.jpg"), Encode(160 + n * 37 % 481, 120 + n * 53 % 361).ToArray());
+            foreach (int n in Enumerable.Range(1, 3))
+                File.WriteAllBytes(Path.Combine(folder, $"dog{n}.jpg"), Encode(200, 150).ToArray());
+            return folder;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+            return port;
+        }
+    }
+}
