@@ -32,14 +32,6 @@ namespace PhoneShell
 
 		public static void Main() => new Shell(Console.In, Console.Out).Run();
 
-		/// <summary>Runs a script of commands, one a line, and gives back all that the screen showed.</summary>
-		public static string Run(string script)
-		{
-			var output = new StringWriter();
-			new Shell(new StringReader(script), output).Run();
-			return output.ToString();
-		}
-
 		private static PhoneApplicationPage Page => PhoneApplicationFrame.Current?.Content as PhoneApplicationPage;
 
 		/// <summary>Creates App, raises Launching and goes to the manifest's DefaultTask, then takes one command a line.</summary>
@@ -48,6 +40,13 @@ namespace PhoneShell
 			Dispatcher.Begin();
 			Dispatcher.Ended = ex => { output.WriteLine("app ended: " + ex.GetType().Name + ": " + ex.Message); closed = true; };
 			MessageBox.Host = Box;
+			string progress = null;
+			Dispatcher.After = () =>
+			{
+				string now = Page?.Progress?.IsVisible == true ? Page.Progress.Text : null;
+				if (now != null && now != progress) output.WriteLine("progress: " + now);
+				progress = now;
+			};
 			Control.Focused = null;
 			PhoneApplicationFrame.Current = null;
 			Dispatcher.Run(() =>
@@ -70,7 +69,6 @@ namespace PhoneShell
 					try { Do(words); }
 					catch (ShellException ex) { output.WriteLine("! " + ex.Message); }
 				});
-				if (Page?.Progress?.IsVisible == true) output.WriteLine("progress: " + Page.Progress.Text);
 				if (words[0] == "wait") Dispatcher.Wait(long.Parse(words[1]));
 				Dispatcher.RunUntilQuiet();
 				if (!closed) Print();

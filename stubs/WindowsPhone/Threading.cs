@@ -13,6 +13,7 @@ namespace System.Windows.Threading
 		internal static long Now;
 		internal static bool Dirty;
 		internal static Action<Exception> Ended;
+		internal static Action After;
 
 		internal static void Begin()
 		{
@@ -88,6 +89,7 @@ namespace System.Windows.Threading
 			{
 				if (Application.Current?.RaiseUnhandled(ex) != true) Ended?.Invoke(ex);
 			}
+			After?.Invoke();
 		}
 	}
 

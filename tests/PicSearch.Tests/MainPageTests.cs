@@ -22,21 +22,21 @@ namespace PicSearch.Tests
         [Fact]
         public void SearchShowsThumbnailsInRowsOfFourAndReadsThemFromTheCacheLater()
         {
-            string[] screens = Run("text SearchTextBox cat", "key SearchTextBox Enter");
+            string[] screens = Search();
             Assert.Contains("progress: 搜索中...", screens[2]);
             Assert.Equal(10, Count(screens[2], "(?m)^ {8}StackPanel\n( {10}Image width=102 picture 120x\\d+\n){4}"));
             Assert.Equal(40, Store.GetFileNames("small/*").Length);
             Assert.Contains("http___image.baidu.com_thumb_cat01.jpg", Store.GetFileNames("small/*"));
 
             Put("small/http___image.baidu.com_thumb_cat01.jpg", 60, 60);
-            screens = Run("text SearchTextBox cat", "key SearchTextBox Enter");
+            screens = Search();
             Assert.Contains("Image width=102 picture 60x60\n", screens[2]);
         }
 
         [Fact]
         public void ScrollingToTheBottomLoadsTheNextPage()
         {
-            string[] screens = Run("text SearchTextBox cat", "key SearchTextBox Enter", "scroll ImgListScrollViewer end", "scroll ImgListScrollViewer end");
+            string[] screens = Search("scroll ImgListScrollViewer end", "scroll ImgListScrollViewer end");
             Assert.Equal(45, Count(screens[3], "Image width=102"));
             Assert.DoesNotContain("[MessageBox]", screens[3]);
             Assert.Contains("[MessageBox] 无结果", screens[4]);
@@ -46,7 +46,7 @@ namespace PicSearch.Tests
         public void SearchWithNoResultsOrNoServiceSaysSo()
         {
             Assert.Contains("[MessageBox] 无结果: 抱歉，没有搜索到图片。请换一个词试试。", Run("text SearchTextBox zebra", "key SearchTextBox Enter")[2]);
-            Assert.Contains("[MessageBox] : 加载失败，请重试", Offline("text SearchTextBox cat", "key SearchTextBox Enter")[2]);
+            Assert.Contains("[MessageBox] : 加载失败，请重试", Run("offline", "text SearchTextBox cat", "key SearchTextBox Enter")[2]);
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace PicSearch.Tests
         [Fact]
         public void BackClearsTheSearchBeforeLeaving()
         {
-            string[] screens = Run("text SearchTextBox cat", "key SearchTextBox Enter", "back", "back");
+            string[] screens = Search("back", "back");
             Assert.Contains("\"搜索图片\"", screens[3]);
             Assert.DoesNotContain("Image", screens[3]);
             Assert.EndsWith("app closed\n", screens[4]);
@@ -71,7 +71,7 @@ namespace PicSearch.Tests
         [Fact]
         public void SettingsClearsTheSearchAndAboutShowsTheMessage()
         {
-            string[] screens = Run("text SearchTextBox cat", "key SearchTextBox Enter", "appbar 设置", "appbar 关于");
+            string[] screens = Search("appbar 设置", "appbar 关于");
             Assert.DoesNotContain("Image", screens[3]);
             Assert.Contains("[MessageBox] 关于软件: 作者：developer@mail.example / 日期：2012-02-20", screens[4]);
         }
@@ -79,7 +79,7 @@ namespace PicSearch.Tests
         [Fact]
         public void BackgroundBecomesACachedBigPictureEveryTenSeconds()
         {
-            string[] screens = Run("text SearchTextBox cat", "key SearchTextBox Enter", "tap Image 1", "back", "wait 9000", "wait 1000");
+            string[] screens = Search("tap Image 1", "back", "wait 9000", "wait 1000");
             string big = Regex.Match(screens[3], "来源：http://image.baidu.com/obj/cat(\\d+)").Groups[1].Value;
             Assert.Contains("background: background.jpg", screens[5]);
             Assert.Contains("background: " + Size(int.Parse(big)) + "\n", screens[6]);

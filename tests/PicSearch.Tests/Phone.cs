@@ -20,6 +20,7 @@ namespace PicSearch.Tests
         private static readonly int Port = FreePort();
         private static readonly string Pictures = MakePictures();
         private static WebApplication service = ImageSearch.Service.Start(Port, Pictures);
+        private static bool offline;
 
         static Phone() { }
 
@@ -30,9 +31,21 @@ namespace PicSearch.Tests
 
         protected static IsolatedStorageFile Store => IsolatedStorageFile.GetUserStoreForApplication();
 
-        /// <summary>The shell's output split into what it printed at the start and after each command.</summary>
-        protected static string[] Run(params string[] commands) =>
-            PhoneShell.Shell.Run(string.Join("\n", commands)).Split("\n> ");
+        /// <summary>
+        /// The shell's output split into what it printed at the start and after each command. The line "offline"
+        /// stops the service there, as when the network fails; it is started again at the end.
+        /// </summary>
+        protected static string[] Run(params string[] commands)
+        {
+            var output = new StringWriter();
+            new PhoneShell.Shell(new Script(commands), output).Run();
+            if (offline) service = ImageSearch.Service.Start(Port, Pictures);
+            offline = false;
+            return output.ToString().Split("\n> ");
+        }
+
+        protected static string[] Search(params string[] commands) =>
+            Run(new[] { "text SearchTextBox cat", "key SearchTextBox Enter" }.Concat(commands).ToArray());
 
         /// <summary>The size the service's picture catN has: 160 to 640 wide.</summary>
         protected static string Size(int n) => (160 + n * 37 % 481) + "x" + (120 + n * 53 % 361);
@@ -43,12 +56,18 @@ namespace PicSearch.Tests
             Encode(width, height).SaveTo(stream);
         }
 
-        /// <summary>Runs the commands with the service stopped, as when the network fails.</summary>
-        protected static string[] Offline(params string[] commands)
+        private class Script : StringReader
         {
-            service.StopAsync().Wait();
-            try { return Run(commands); }
-            finally { service = ImageSearch.Service.Start(Port, Pictures); }
+            public Script(string[] commands) : base(string.Join("\n", commands)) { }
+
+            public override string ReadLine()
+            {
+                string line = base.ReadLine();
+                if (line != "offline") return line;
+                System.Threading.Tasks.Task.Run(() => service.StopAsync()).Wait();
+                offline = true;
+                return base.ReadLine();
+            }
         }
 
         private static SKData Encode(int width, int height)
