@@ -52,6 +52,7 @@ namespace PicSearch.Tests
 
         protected static void Put(string path, int width, int height)
         {
+            Store.CreateDirectory(Path.GetDirectoryName(path));
             using var stream = Store.OpenFile(path, FileMode.Create);
             Encode(width, height).SaveTo(stream);
         }
