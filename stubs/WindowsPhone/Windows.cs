@@ -77,12 +77,11 @@ namespace System.Windows
 	public abstract class UIElement
 	{
 		private Dictionary<string, Delegate> handlers = new Dictionary<string, Delegate>();
-		private double opacity = 1d;
 		private Visibility visibility;
 		internal FrameworkElement Parent;
 		internal object ContextMenu, GestureListener;
 
-		public double Opacity { get => opacity; set => opacity = value; }
+		public double Opacity { get; set; } = 1d;
 		public Visibility Visibility { get => visibility; set => Set(ref visibility, value); }
 		public bool IsHitTestVisible { get; set; } = true;
 		public Transform RenderTransform { get; set; }
