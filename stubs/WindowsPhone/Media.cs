@@ -60,7 +60,6 @@ namespace System.Windows.Media.Imaging
 			set
 			{
 				Pixels = null;
-				uri = value;
 				if (!value.IsAbsoluteUri)
 					using (var file = File.OpenRead(Path.Combine(AppContext.BaseDirectory, value.OriginalString.TrimStart('/'))))
 						SetSource(file);

@@ -67,7 +67,7 @@ namespace Microsoft.Phone.Controls
 		private static void Leave(PhoneApplicationPage page, Uri uri)
 		{
 			page.OnNavigatedFrom(new NavigationEventArgs { Uri = uri });
-			foreach (FrameworkElement el in page.Tree.ToList()) el.Raise("Unloaded", new RoutedEventArgs());
+			page.RaiseTree("Unloaded", new RoutedEventArgs());
 		}
 
 		private void Enter(PhoneApplicationPage page, Uri uri)
@@ -77,7 +77,7 @@ namespace Microsoft.Phone.Controls
 			var e = new NavigationEventArgs { Uri = uri };
 			Navigated?.Invoke(this, e);
 			page.OnNavigatedTo(e);
-			foreach (FrameworkElement el in page.Tree.ToList()) el.Raise("Loaded", new RoutedEventArgs());
+			page.RaiseTree("Loaded", new RoutedEventArgs());
 		}
 
 		/// <summary>The Back key: the page may cancel it; on the first page the app closes (false).</summary>

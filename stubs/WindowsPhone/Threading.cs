@@ -82,7 +82,7 @@ namespace System.Windows.Threading
 					var root = Application.Current?.RootVisual as FrameworkElement;
 					if (root == null) break;
 					root.Measure();
-					foreach (FrameworkElement el in root.Tree.ToList()) el.Raise("LayoutUpdated", EventArgs.Empty);
+					root.RaiseTree("LayoutUpdated", EventArgs.Empty);
 				}
 			}
 			catch (Exception ex)

@@ -149,6 +149,12 @@ namespace System.Windows
 		/// <summary>All elements of this tree, this one first, in document order.</summary>
 		internal IEnumerable<FrameworkElement> Tree => new[] { this }.Concat(Kids.SelectMany(k => k.Tree));
 
+		/// <summary>Raises the event on every element of this tree that has handlers for it.</summary>
+		internal void RaiseTree(string name, object e)
+		{
+			foreach (FrameworkElement el in Tree.ToList()) el.Raise(name, e);
+		}
+
 		/// <summary>Lays the tree out with no pixels: only heights, and an Image's width.</summary>
 		internal double Measure()
 		{

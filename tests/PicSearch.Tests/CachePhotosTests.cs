@@ -13,8 +13,6 @@ namespace PicSearch.Tests
             foreach (int i in Enumerable.Range(1, 10)) Put("big/b" + i, 430, 1200);
         }
 
-        private static int Count(string screen, string text) => screen.Split(text).Length - 1;
-
         /// <summary>What the slideshow's Image N shows of small/'s file at index i of the store's own order.</summary>
         private static string Slide(int n, int i)
         {

@@ -6,8 +6,6 @@ namespace PicSearch.Tests
 {
     public class MainPageTests : Phone
     {
-        private static int Count(string screen, string pattern) => Regex.Matches(screen, pattern).Count;
-
         [Fact]
         public void StartShowsTheSearchPageAndBackLeaves()
         {

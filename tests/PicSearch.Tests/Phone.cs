@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using System.Text.RegularExpressions;
 using SkiaSharp;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -28,6 +29,8 @@ namespace PicSearch.Tests
         {
             IsolatedStorageFile.GetUserStoreForApplication().Remove();
         }
+
+        protected static int Count(string screen, string pattern) => Regex.Matches(screen, pattern).Count;
 
         protected static IsolatedStorageFile Store => IsolatedStorageFile.GetUserStoreForApplication();
 

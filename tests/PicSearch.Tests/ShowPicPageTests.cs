@@ -21,7 +21,7 @@ namespace PicSearch.Tests
             Assert.DoesNotContain("progress", screens[3].Split("----")[1]);
             Assert.Equal(new[] { "http___image.baidu.com_obj_cat02.jpg" }, Store.GetFileNames("big/*"));
             Assert.Contains("---- MainPage", screens[4]);
-            Assert.Equal(40, screens[4].Split("Image width=102 picture 120x").Length - 1);
+            Assert.Equal(40, Count(screens[4], "Image width=102 picture 120x"));
 
             Put("big/http___image.baidu.com_obj_cat02.jpg", 50, 60);
             Assert.Contains("Image #PicImage width=480 picture 50x60\n", Search("tap Image 2")[3]);
