@@ -9,6 +9,7 @@ namespace System.Windows.Threading
 	{
 		private static readonly Queue<Action> queue = new Queue<Action>();
 		private static int pending;
+		private static bool ended;
 		internal static readonly List<DispatcherTimer> Timers = new List<DispatcherTimer>();
 		internal static long Now;
 		internal static bool Dirty;
@@ -20,6 +21,7 @@ namespace System.Windows.Threading
 			lock (queue) { queue.Clear(); pending = 0; }
 			Timers.Clear();
 			Now = 0;
+			ended = false;
 			SetSynchronizationContext(new Dispatcher());
 		}
 
@@ -69,10 +71,12 @@ namespace System.Windows.Threading
 
 		/// <summary>
 		/// An exception that escapes raises Application.UnhandledException and, unless handled, ends
-		/// the app. After the work, the shown page is laid out again if anything changed in it.
+		/// the app: no work runs after that. After the work, the shown page is laid out again if
+		/// anything changed in it.
 		/// </summary>
 		internal static void Run(Action work)
 		{
+			if (ended) return;
 			try
 			{
 				work();
@@ -87,7 +91,7 @@ namespace System.Windows.Threading
 			}
 			catch (Exception ex)
 			{
-				if (Application.Current?.RaiseUnhandled(ex) != true) Ended?.Invoke(ex);
+				if (Application.Current?.RaiseUnhandled(ex) != true) { ended = true; Ended?.Invoke(ex); }
 			}
 			After?.Invoke();
 		}
