@@ -50,7 +50,7 @@ namespace PicSearch.Tests
         [Fact]
         public void SaveWritesTheShownPictureIntoThePictureLibrary()
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Saved Pictures");
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.Create), "Saved Pictures");
             string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
             Assert.Contains("[MessageBox] 保存成功: 您可以在相册中查看刚刚保存的照片。", Search("tap Image 1", "appbar 保存")[4]);
             string saved = Directory.GetFiles(folder).Except(before).Single();
