@@ -176,20 +176,33 @@ namespace PicSearch
 				}
 
 				string result = e.Result.ToString();
-				IJSonObject json = new JSonReader().ReadAsJSonObject(result);
-				IJSonObject data = json["data"];
+				IJSonObject data;
+
+				try
+				{
+					IJSonObject json = new JSonReader().ReadAsJSonObject(result);
+					data = json["data"];
+				}
+				catch (Exception)
+				{
+					// A body that is not the expected JSON is shown as a failed request.
+					MessageBox.Show("加载失败，请重试");
+					ProgressIndicator.IsVisible = false;
+					return;
+				}
 
 				SmallUris.Clear();
 				BigUrils.Clear();
 
-				// Items with a missing or malformed URL are skipped. Because the small and big
-				// URIs are added together, both lists stay the same length and index-aligned.
+				// Items with a missing or malformed URL are skipped. Both URIs are parsed before
+				// either is added, so both lists stay the same length and index-aligned.
 				foreach (IJSonObject item in data.ArrayItems)
 				{
 					try
 					{
-						SmallUris.Add(new Uri(item["thumbURL"].StringValue, UriKind.Absolute));
+						Uri thumbUri = new Uri(item["thumbURL"].StringValue, UriKind.Absolute);
 						BigUrils.Add(new Uri(item["objURL"].StringValue, UriKind.Absolute));
+						SmallUris.Add(thumbUri);
 					}
 					catch (Exception)
 					{
@@ -201,6 +214,8 @@ namespace PicSearch
 					MessageBox.Show("抱歉，没有搜索到图片。请换一个词试试。", "无结果", MessageBoxButton.OK);
 					ProgressIndicator.IsVisible = false;
 					IsBusy = false;
+					// No page follows an empty one, so LayoutUpdated does not ask for it again.
+					IsMaxPage = true;
 					return;
 				}
 
@@ -243,7 +258,7 @@ namespace PicSearch
 
 						// When every thumbnail on the page came from the cache, no download will
 						// ever call RemoveWebClient, so IsBusy must be cleared here.
-						if (tempc == PerPageNum)
+						if (tempc == SmallUris.Count)
 							IsBusy = false;
 					}
 					else
@@ -253,7 +268,8 @@ namespace PicSearch
 						wc.OpenReadCompleted += (s2, e2) =>
 						{
 							// Runs first even when the download failed or was cancelled, so the
-							// count of pending clients still reaches zero and clears IsBusy.
+							// count of this search's pending clients still reaches zero and
+							// clears IsBusy.
 							RemoveWebClient(wc);
 
 							if (!e2.Cancelled && e2.Error == null)
@@ -371,7 +387,10 @@ namespace PicSearch
 			if (wc.IsBusy)
 				wc.CancelAsync();
 
-			WebClientList.Remove(wc);
+			// A client that ClearWebClientList already dropped belongs to an older search and
+			// leaves IsBusy to the current one.
+			if (!WebClientList.Remove(wc))
+				return;
 
 			if (WebClientList.Count == 0)
 			{

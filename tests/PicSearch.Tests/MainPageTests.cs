@@ -33,10 +33,15 @@ namespace PicSearch.Tests
         [Fact]
         public void ScrollingToTheBottomLoadsTheNextPage()
         {
-            string[] screens = Search("scroll ImgListScrollViewer end", "scroll ImgListScrollViewer end");
+            string[] screens = Search("scroll ImgListScrollViewer end", "scroll ImgListScrollViewer end",
+                "scroll ImgListScrollViewer 0", "scroll ImgListScrollViewer end");
             Assert.Equal(45, Count(screens[3], "Image width=102"));
             Assert.DoesNotContain("[MessageBox]", screens[3]);
             Assert.Contains("[MessageBox] 无结果", screens[4]);
+            Assert.DoesNotContain("[MessageBox]", screens[6]);
+
+            // Again, with both pages read from the cache: the short last one too lets the next page load.
+            Assert.Contains("[MessageBox] 无结果", Search("scroll ImgListScrollViewer end", "scroll ImgListScrollViewer end")[4]);
         }
 
         [Fact]
@@ -44,6 +49,15 @@ namespace PicSearch.Tests
         {
             Assert.Contains("[MessageBox] 无结果: 抱歉，没有搜索到图片。请换一个词试试。", Run("text SearchTextBox zebra", "key SearchTextBox Enter")[2]);
             Assert.Contains("[MessageBox] : 加载失败，请重试", Run("offline", "text SearchTextBox cat", "key SearchTextBox Enter")[2]);
+
+            // An item without a big picture is skipped, and the next keeps its own.
+            Put("small/http___image.baidu.com_thumb_cat02.jpg", 60, 60);
+            string[] screens = RunAnswering("{\"data\":[{\"thumbURL\":\"http://image.baidu.com/thumb/cat01.jpg\"}," +
+                "{\"thumbURL\":\"http://image.baidu.com/thumb/cat02.jpg\",\"objURL\":\"http://image.baidu.com/obj/cat02.jpg\"}]}",
+                "text SearchTextBox cat", "key SearchTextBox Enter", "tap Image 1");
+            Assert.DoesNotContain("app ended", screens[2]);
+            Assert.Contains("Image width=102 picture 60x60\n", screens[2]);
+            Assert.Contains("来源：http://image.baidu.com/obj/cat02.jpg", screens[3]);
         }
 
         [Fact]

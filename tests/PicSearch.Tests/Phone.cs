@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 
@@ -47,6 +48,22 @@ namespace PicSearch.Tests
             return output.ToString().Split("\n> ");
         }
 
+        /// <summary>Runs the commands with a service that answers every search with this body and has no pictures.</summary>
+        protected static string[] RunAnswering(string body, params string[] commands)
+        {
+            Stop();
+            service = WebApplication.Create();
+            service.Urls.Add("http://127.0.0.1:" + Port);
+            service.MapGet("/i", () => body);
+            service.Start();
+            string[] screens = Run(commands);
+            Stop();
+            service = ImageSearch.Service.Start(Port, Pictures);
+            return screens;
+        }
+
+        private static void Stop() => System.Threading.Tasks.Task.Run(() => service.StopAsync()).Wait();
+
         protected static string[] Search(params string[] commands) =>
             Run(new[] { "text SearchTextBox cat", "key SearchTextBox Enter" }.Concat(commands).ToArray());
 
@@ -68,7 +85,7 @@ namespace PicSearch.Tests
             {
                 string line = base.ReadLine();
                 if (line != "offline") return line;
-                System.Threading.Tasks.Task.Run(() => service.StopAsync()).Wait();
+                Stop();
                 offline = true;
                 return base.ReadLine();
             }
