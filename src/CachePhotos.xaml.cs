@@ -240,8 +240,10 @@ namespace PicSearch
                 Store.DeleteFile(filepath);
                 CurrentEditImage.Source = null;
                 // Removing the path also keeps image taps from passing a deleted file in
-                // app.FileNames.
+                // app.FileNames. A shown picture was read before FileIndex, so the files after it
+                // move down one and FileIndex with them.
                 FileNames.Remove(filepath);
+                FileIndex--;
 
             }
 
@@ -255,6 +257,8 @@ namespace PicSearch
             // Rows are added two at a time every 100 ms instead of all at once, so the UI thread
             // stays responsive while each row is laid out.
             IsBusyAdding = true;
+            // The rows go to the item that read them, even if the pivot item changes meanwhile.
+            ObservableCollection<Photo> target = Photos;
             Timer = new DispatcherTimer();
             Timer.Interval = new TimeSpan(0, 0, 0, 0, 100);
             Timer.Tick += new EventHandler(
@@ -265,7 +269,7 @@ namespace PicSearch
                     {
                         // Calls made while the timer runs take photos from the front, so rows
                         // appear in file order.
-                        Photos.Add(photos.First());
+                        target.Add(photos.First());
                         photos.RemoveAt(0);
 
                         // Checked after each add, so an odd count stops halfway through the
@@ -339,6 +343,7 @@ namespace PicSearch
                 int index = 0;
 
                 List<string> photoList = new List<string>(photos);
+                string folder = CurrentData["folder"] as string;
 
                 Timer = new System.Windows.Threading.DispatcherTimer();
                 Timer.Interval = new TimeSpan(0, 0, 0, 0, 100);
@@ -354,9 +359,9 @@ namespace PicSearch
                             {
                                 index++;
                                 ProgressIndicator.Text = "正在删除... " + index.ToString() + "/" + count;
-                                // GetFileNames returned bare names here, so the folder is put back
-                                // in front.
-                                string filepath = CurrentData["folder"] + "/" + photoList.First();
+                                // GetFileNames returned bare names here, so their folder is put back
+                                // in front, even if the pivot item has changed since.
+                                string filepath = folder + "/" + photoList.First();
                                 if (Store.FileExists(filepath))
                                 {
                                     Store.DeleteFile(filepath);
@@ -386,8 +391,8 @@ namespace PicSearch
 
         private void AppBarIconInfo_Click(object sender, EventArgs e)
         {
-            // Free space is divided by 8388608, which is 8*1024*1024.
-            string info = "共有图片个数：" + Store.GetFileNames(CurrentData["folder"] + "/*").Length.ToString() + '\n' + "剩余存储空间：" + (Store.AvailableFreeSpace / 8388608).ToString() + "MB";
+            // Free space is divided by 1048576, which is 1024*1024, to give MB.
+            string info = "共有图片个数：" + Store.GetFileNames(CurrentData["folder"] + "/*").Length.ToString() + '\n' + "剩余存储空间：" + (Store.AvailableFreeSpace / 1048576).ToString() + "MB";
             MessageBox.Show(info, "信息", MessageBoxButton.OK);
 
         }

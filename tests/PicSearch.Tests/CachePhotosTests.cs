@@ -37,12 +37,13 @@ namespace PicSearch.Tests
         [Fact]
         public void DeletingOnePictureDeletesItsFileAndBlanksIt()
         {
-            string[] screens = Run("appbar 缓存", "wait 1000", "hold Image 3", "menu 删除");
+            string[] screens = Run("appbar 缓存", "wait 1000", "hold Image 3", "menu 删除", "scroll SmallImageListScrollViewer end", "wait 1000");
             string path = Regex.Matches(screens[2], "tag=(small/p\\d+)")[2].Groups[1].Value;
             Assert.Contains("menu: 删除", screens[3]);
             Assert.Contains(" Image tag=" + path + "\n", screens[4]);
             Assert.False(Store.FileExists(path));
             Assert.Equal(29, Store.GetFileNames("small/*").Length);
+            Assert.Equal(30, Count(screens[6], "tag=small/"));
         }
 
         [Fact]
@@ -52,11 +53,12 @@ namespace PicSearch.Tests
             Assert.Contains("[MessageBox] 确认: 确定要清除所有缓存图片？ [ok / cancel]", screens[3]);
             Assert.Equal(30, Store.GetFileNames("small/*").Length);
 
-            screens = Run("appbar 缓存", "wait 1000", "appbar 删除", "ok", "wait 100", "wait 300");
+            // Switching to the other item meanwhile keeps deleting in this one.
+            screens = Run("appbar 缓存", "wait 1000", "appbar 删除", "ok", "wait 100", "drag Pivot 1 -300 0", "wait 300");
             Assert.Contains("progress: 开始删除...", screens[4]);
             Assert.Contains("progress: 正在删除... 10/30\n", screens[5]);
-            Assert.Contains("progress: 正在删除... 20/30\n", screens[6]);
-            Assert.DoesNotContain("progress", screens[6].Split("----")[1]);
+            Assert.Contains("progress: 正在删除... 20/30\n", screens[7]);
+            Assert.DoesNotContain("progress", screens[7].Split("----")[1]);
             Assert.Empty(Store.GetFileNames("small/*"));
             Assert.Equal(10, Store.GetFileNames("big/*").Length);
         }
@@ -64,7 +66,7 @@ namespace PicSearch.Tests
         [Fact]
         public void InfoShowsTheCountAndTheFreeSpace()
         {
-            Assert.Contains("[MessageBox] 信息: 共有图片个数：30 / 剩余存储空间：" + Store.AvailableFreeSpace / 8388608 + "MB",
+            Assert.Contains("[MessageBox] 信息: 共有图片个数：30 / 剩余存储空间：" + Store.AvailableFreeSpace / 1048576 + "MB",
                 Run("appbar 缓存", "appbar 信息")[2]);
         }
 
