@@ -134,10 +134,12 @@ namespace PicSearch
                      delegate(Object se, OpenReadCompletedEventArgs ev)
                      {
 
-                         // Both cancellation and network errors leave the thumbnail in place.
+                         // Both cancellation and network errors leave the thumbnail in place. A
+                         // cancelled download leaves the indicator to the one that replaced it.
                          if (ev.Cancelled || ev.Error != null)
                          {
-                             ProgressIndicator.IsVisible = false;
+                             if (!ev.Cancelled)
+                                 ProgressIndicator.IsVisible = false;
                              return;
                          }
 
@@ -169,9 +171,11 @@ namespace PicSearch
                          catch (Exception)
                          {
 
-                             // On failure the picture goes back to the thumbnail.
+                             // A picture that failed to decode goes back to the thumbnail. One that
+                             // only failed to save has already hidden the indicator and stays.
                              ProgressIndicator.Text = "高清图加载失败。";
-                             bitmap.UriSource = smallUri;
+                             if (ProgressIndicator.IsVisible)
+                                 bitmap.UriSource = smallUri;
 
                          }
 
