@@ -25,14 +25,14 @@ namespace PicSearch
 		private WebClient SearchClient;
 		private DispatcherTimer Timer;
 
-		private int ColumNum = 4;
+		private int ColumnNum = 4;
 		private int MaxPageNum = 20;
 		private int PerPageNum = 40;
 		private string InitSearchWord = "搜索图片";
 		private double MaskDefaultOpacity = 0.5;
-		private double MaskAativeOpacity = 0.8;
+		private double MaskActiveOpacity = 0.8;
 		private List<Uri> SmallUris = new List<Uri>();
-		private List<Uri> BigUrils = new List<Uri>();
+		private List<Uri> BigUris = new List<Uri>();
 		private List<WebClient> WebClientList = new List<WebClient>();
 		private IsolatedStorageFile Store = IsolatedStorageFile.GetUserStoreForApplication();
 		private List<Uri> SmallUriList = new List<Uri>();
@@ -67,7 +67,7 @@ namespace PicSearch
 		{
 			if (CurrentWord != null)
 			{
-				ClearSeacrh();
+				ClearSearch();
 				e.Cancel = true;
 				return;
 			}
@@ -192,7 +192,7 @@ namespace PicSearch
 				}
 
 				SmallUris.Clear();
-				BigUrils.Clear();
+				BigUris.Clear();
 
 				// Items with a missing or malformed URL are skipped. Both URIs are parsed before
 				// either is added, so both lists stay the same length and index-aligned.
@@ -201,7 +201,7 @@ namespace PicSearch
 					try
 					{
 						Uri thumbUri = new Uri(item["thumbURL"].StringValue, UriKind.Absolute);
-						BigUrils.Add(new Uri(item["objURL"].StringValue, UriKind.Absolute));
+						BigUris.Add(new Uri(item["objURL"].StringValue, UriKind.Absolute));
 						SmallUris.Add(thumbUri);
 					}
 					catch (Exception)
@@ -230,7 +230,7 @@ namespace PicSearch
 				for (int index = 0; index < SmallUris.Count; index++)
 				{
 					Uri smallUri = SmallUris[index];
-					Uri bigUri = BigUrils[index];
+					Uri bigUri = BigUris[index];
 					// Turns the thumbnail URL into a flat file name by replacing path and query
 					// characters with "_". The same URL always maps to the same cache file.
 					string filename = new Regex("\\/|\\?|:|&|=|,").Replace(smallUri.ToString(), "_");
@@ -341,7 +341,7 @@ namespace PicSearch
 		}
 
 		/// <summary>
-		/// Fills rows of ColumNum images. An empty panel is attached to the grid on first use, and
+		/// Fills rows of ColumnNum images. An empty panel is attached to the grid on first use, and
 		/// a full row starts a new horizontal panel.
 		/// </summary>
 		private StackPanel GetOneStackPanel(StackPanel panel)
@@ -354,10 +354,10 @@ namespace PicSearch
 				return panel;
 			}
 
-			if (count < ColumNum)
+			if (count < ColumnNum)
 				return panel;
 
-			if (count == ColumNum)
+			if (count == ColumnNum)
 			{
 				StackPanel newPanel = new StackPanel();
 				newPanel.Orientation = Orientation.Horizontal;
@@ -433,23 +433,23 @@ namespace PicSearch
 
 		private void SearchTextBox_GotFocus(object sender, RoutedEventArgs e)
 		{
-			MaskStackPanel.Opacity = MaskAativeOpacity;
+			MaskStackPanel.Opacity = MaskActiveOpacity;
 			SearchTextBox.Opacity = 1d;
 			SearchTextBox.SelectAll();
 		}
 
 		private void AppBarIconCache_Click(object sender, EventArgs e)
 		{
-			ClearSeacrh();
+			ClearSearch();
 			NavigationService.Navigate(new Uri("/CachePhotos.xaml", UriKind.Relative));
 		}
 
 		private void AppBarIconSettting_Click(object sender, EventArgs e)
 		{
-			ClearSeacrh();
+			ClearSearch();
 		}
 
-		private void ClearSeacrh()
+		private void ClearSearch()
 		{
 			CurrentWord = null;
 			CurrentPage = 0;

@@ -15,7 +15,7 @@ namespace PicSearch
 	public partial class PanoramaSlideShow : PhoneApplicationPage
 	{
 		private List<string> FileNames;
-		private int CurrentPovitItemIndex;
+		private int CurrentPivotItemIndex;
 		private int CurrentImageIndex;
 		private string CurrentImagePath;
 		private int CurrentImageWidth;
@@ -82,7 +82,7 @@ namespace PicSearch
 				}
 			}
 
-			if (selected - CurrentPovitItemIndex == 1 || selected - CurrentPovitItemIndex == -2)
+			if (selected - CurrentPivotItemIndex == 1 || selected - CurrentPivotItemIndex == -2)
 			{
 				CurrentImageIndex = (CurrentImageIndex + 1) % FileNames.Count;
 				isNext = true;
@@ -96,7 +96,7 @@ namespace PicSearch
 				CurrentImageIndex = FileNames.Count - 1;
 			}
 
-			CurrentPovitItemIndex = selected;
+			CurrentPivotItemIndex = selected;
 			CurrentImagePath = FileNames[CurrentImageIndex];
 
 			// On a second swipe within 400 ms the pending preload has not run yet, so the arriving
@@ -132,19 +132,19 @@ namespace PicSearch
 		/// </summary>
 		private void SetPrevPhoto()
 		{
-			int pivot = CurrentPovitItemIndex;
+			int pivot = CurrentPivotItemIndex;
 			SetPhoto(FileNames[CurrentImageIndex > 0 ? CurrentImageIndex - 1 : FileNames.Count - 1], Images[(pivot + 2) % 3]);
 		}
 
 		private void SetNextPhoto()
 		{
-			int pivot = CurrentPovitItemIndex;
+			int pivot = CurrentPivotItemIndex;
 			SetPhoto(FileNames[(CurrentImageIndex + 1) % FileNames.Count], Images[(pivot + 1) % 3]);
 		}
 
 		private void SetPrevAndNextPhoto()
 		{
-			int pivot = CurrentPovitItemIndex;
+			int pivot = CurrentPivotItemIndex;
 			SetPhoto(FileNames[(CurrentImageIndex + 1) % FileNames.Count], Images[(pivot + 1) % 3]);
 			SetPhoto(FileNames[CurrentImageIndex > 0 ? CurrentImageIndex - 1 : FileNames.Count - 1], Images[(pivot + 2) % 3]);
 		}

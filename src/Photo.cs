@@ -8,7 +8,7 @@ namespace PicSearch
 	/// </summary>
 	public class Photo
 	{
-		public int ColumNum { get; set; }
+		public int ColumnNum { get; set; }
 
 		public int Index { get; set; }
 
@@ -18,7 +18,7 @@ namespace PicSearch
 
 		public Photo()
 		{
-			ColumNum = 4;
+			ColumnNum = 4;
 			Images = new List<ImageSource>();
 			ImagePaths = new List<string>();
 		}
