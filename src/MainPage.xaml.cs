@@ -223,7 +223,7 @@ namespace PicSearch
 				// not counted.
 				CurrentPage = page;
 
-				int tempc = 0;
+				int loadedCount = 0;
 				StackPanel panel = new StackPanel();
 				panel.Orientation = Orientation.Horizontal;
 
@@ -238,7 +238,7 @@ namespace PicSearch
 
 					if (Store.FileExists(filename))
 					{
-						tempc++;
+						loadedCount++;
 
 						try
 						{
@@ -258,7 +258,7 @@ namespace PicSearch
 
 						// When every thumbnail on the page came from the cache, no download will
 						// ever call RemoveWebClient, so IsBusy must be cleared here.
-						if (tempc == SmallUris.Count)
+						if (loadedCount == SmallUris.Count)
 							IsBusy = false;
 					}
 					else
@@ -276,7 +276,7 @@ namespace PicSearch
 							{
 								try
 								{
-									tempc++;
+									loadedCount++;
 									panel = GetOneStackPanel(panel);
 
 									BitmapImage bitmap = new BitmapImage();
