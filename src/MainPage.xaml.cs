@@ -175,7 +175,7 @@ namespace PicSearch
 					return;
 				}
 
-				string result = e.Result.ToString();
+				string result = e.Result;
 				IJSonObject data;
 
 				try

@@ -84,8 +84,6 @@ namespace PicSearch
                 wc.CancelAsync();
             }
 
-            App app = Application.Current as App;
-
             ProgressIndicator.Text = "加载高清图...";
             ProgressIndicator.IsIndeterminate = true;
             ProgressIndicator.IsVisible = true;
@@ -161,9 +159,9 @@ namespace PicSearch
                              using (Stream stream = Store.OpenFile(filename, System.IO.FileMode.Create))
                              {
 
-                                 // OriWidth and OriHeight hold whole pixel counts, so the text
-                                 // round-trip parses back as an integer.
-                                 wBitmap.SaveJpeg(stream, int.Parse(OriWidth.ToString()), int.Parse(OriHeight.ToString()), 0, 100);
+                                 // OriWidth and OriHeight hold whole pixel counts, so the casts
+                                 // lose nothing.
+                                 wBitmap.SaveJpeg(stream, (int)OriWidth, (int)OriHeight, 0, 100);
 
                              }
 
