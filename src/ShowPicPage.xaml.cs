@@ -103,21 +103,12 @@ namespace PicSearch
             string filename = "big/" + (new Regex(@"\/|\?|:|&|=|,")).Replace(bigUri.ToString(), "_");
             if (Store.FileExists(filename))
             {
-                IsolatedStorageFileStream stream = Store.OpenFile(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                try
+                using (IsolatedStorageFileStream stream = Store.OpenFile(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     bitmap.SetSource(stream);
                     // Only the width is read for the cached file; OriWidth drives the tap toggle
                     // between 480 and full size.
                     OriWidth = bitmap.PixelWidth;
-
-                }
-                finally
-                {
-                    if (stream != null)
-                    {
-                        stream.Dispose();
-                    }
 
                 }
 
