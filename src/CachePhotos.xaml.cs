@@ -197,14 +197,14 @@ namespace PicSearch
                     }
 
                     // Four images make one row. A leftover of 1 to 3 is added after the loop.
-                    if (photo.Images.Count == 4)
+                    if (photo.Images.Count == photo.ColumnNum)
                     {
                         photos.Add(photo);
                         photo = new Photo();
                     }
 
                 }
-                if (photo.Images.Count > 0 && photo.Images.Count < 4)
+                if (photo.Images.Count > 0 && photo.Images.Count < photo.ColumnNum)
                 {
                     photos.Add(photo);
                 }
